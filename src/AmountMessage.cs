@@ -8,7 +8,7 @@ namespace com.bratanix
         public override Enums.MessageType MsgType { get; }
         public AmountMessage(Enums.MessageType msgType, Enums.Directions direction, Enums.Protocols protocol = Enums.Protocols.Default) : base(direction, protocol) { MsgType = msgType; }
         public AmountMessage(Enums.MessageType msgType, string[] fields, Enums.Directions direction, Enums.Protocols protocol = Enums.Protocols.Default) : base(fields, direction, protocol) { MsgType = msgType; }
-        public AmountMessage(Enums.Directions direction, Enums.Protocols protocol = Enums.Protocols.Default) : this(Enums.MessageType.Amount, direction, protocol) { }
-        public AmountMessage(string[] fields, Enums.Directions direction, Enums.Protocols protocol = Enums.Protocols.Default) : this(Enums.MessageType.Amount, fields, direction, protocol) { }
+        public AmountMessage(Enums.Directions direction, Enums.Protocols protocol = Enums.Protocols.Default) : this(Enums.MessageType.AmountOrConfirmed, direction, protocol) { }
+        public AmountMessage(string[] fields, Enums.Directions direction, Enums.Protocols protocol = Enums.Protocols.Default) : this(Enums.MessageType.AmountOrConfirmed, fields, direction, protocol) { }
     }
 }

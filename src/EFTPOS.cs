@@ -9,7 +9,7 @@
 using System;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
-using static com.bratanix.DefaultsAndConstants;
+using static com.bratanix.Const;
 
 // EFTPOS COM interop
 namespace com.bratanix
@@ -83,7 +83,7 @@ namespace com.bratanix
             if (DeviceLink == null) { dialog = null; return -999; }
             // Blank or whitespace text is replaced so the terminal always gets a non-empty echo.
             if (string.IsNullOrWhiteSpace(text)) text = @"HELLO";
-            var _msg = new EchoMessage(text);
+            var _msg = new EchoMessage(text, Enums.Directions.Ecr);
             _msg.DevLink = DeviceLink;
             var _rslt = _msg.Process();
             dialog = _msg.Flow.Dialogue;
@@ -176,7 +176,7 @@ namespace com.bratanix
                 case Enums.MessageType.AmountCompletion:
                 case Enums.MessageType.AmountVoid:
                 case Enums.MessageType.AmountRefund:
-                    _msg = new AmountMessage(type);
+                    _msg = new AmountMessage(type, Enums.Directions.Ecr);
                     break;
                 default: throw new ArgumentOutOfRangeException(nameof(type));
             }
@@ -187,7 +187,7 @@ namespace com.bratanix
             decimal _am = (decimal)Math.Round((double)amount, 2) * 100;
             _msg.Session.Set(session);
             // Currency 978 is the ISO 4217 numeric code for the euro.
-            _msg.Amount.Set(_am, decimalPlaces: 2, currency: 978);
+            _msg.Amount.Set(_am, decimalplaces: 2, currency: 978);
             // The date-time text is converted by Helper.GetDateTime.
             _msg.CurDateTime.Set(Helper.GetDateTime(dt));
             _msg.Ecr.Set(DeviceLink.EcrId);
@@ -231,7 +231,7 @@ namespace com.bratanix
             if (msg == null) throw new ArgumentNullException(nameof(msg));
             // A new message is built from the earlier one's session, amount, Ecr id and receipt,
             // so the original AmountMessage is read but never sent again.
-            var _msg = new ResendOneMessage(reusable: true);
+            var _msg = new ResendOneMessage(callInit: true);
             _msg.DevLink = DeviceLink;
             _msg.Session.Set(msg.Session.Number);
             _msg.Amount.Set(msg.Amount.Amount, msg.Amount.DecimalPlaces, msg.Amount.Currency);
@@ -250,7 +250,7 @@ namespace com.bratanix
             if (DeviceLink == null) { dialog = null; return -999; }
             // One request asks for all stored transactions, tagged with the current link's EcrId
             // and the given date-time.
-            var _msg = new ResendAllMessage(reusable: true);
+            var _msg = new ResendAllMessage(callInit: true);
             _msg.DevLink = DeviceLink;
             _msg.Ecr.Set(DeviceLink.EcrId);
             _msg.CurDateTime.Set(Helper.GetDateTime(dt));

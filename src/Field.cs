@@ -8,8 +8,10 @@ namespace com.bratanix
     {
         public char? Letter;
         public string[] Subfields;
+        public string this[int index] => Subfields[index];
+        public int Length => Subfields.Length;
 
-        public static string Adjust(string input, int maxLength, int minLength = 0, bool spaces = false, char paddingChar = ' ')
+        public static string Adjust(string input, int maxLength, int minLength = 0, bool spaces = false, char paddingChar = ' ', bool left = false)
         {
             if (maxLength <= 0)
                 input = string.Empty;
@@ -19,7 +21,7 @@ namespace com.bratanix
             if (!spaces)
                 input = Const.SWhitespace.Replace(input, string.Empty);
             if (minLength > input.Length)
-                input = input.PadLeft(minLength, paddingChar);
+                input = left ? input.PadRight(minLength, paddingChar) : input.PadLeft(minLength, paddingChar);
 
             return maxLength >= input.Length ? input : input.Substring(0, maxLength);
         }

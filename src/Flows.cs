@@ -159,7 +159,7 @@ namespace com.bratanix
                 throw new ArgumentNullException(nameof(DevLink));
             if (Message == null)
                 throw new ArgumentNullException(nameof(Message));
-            if (Message.Direction != Direction.FromECR)
+            if (Message.Direction != Directions.Ecr)
                 throw new ArgumentException("Flow must be started from ECR");
             if (!Message.IsValid())
                 throw new InvalidDataException();

@@ -48,7 +48,7 @@ namespace com.bratanix
                     if (!DevLink.WriteMessage(ack))
                         /* -1 -> No ack send */
                         return r;
-                } while (rmsg.Session.Number != 0 || (rmsg.TransData?.GetAmount() ?? 0M) != 0M);
+                } while (rmsg.Session.Number != 0 || (rmsg.TransData?.GetAmount(0) ?? 0M) != 0M);
                 return err ?? r;
             }
             /* -1 -> No msg send */

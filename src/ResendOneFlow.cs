@@ -29,7 +29,7 @@ namespace com.bratanix
                     return r;
                 return emsg.ErrorCode;
             }
-            if ((rmsg.TransData?.GetAmount() ?? 0M) != Message.Amount.Amount ||
+            if ((rmsg.TransData?.GetAmount(0) ?? 0M) != Message.Amount.Amount ||
                 rmsg.Session.Number != Message.Session.Number ||
                 rmsg.Ecr.Id != Message.Ecr.Id ||
                 rmsg.Receipt != Message.Receipt)
