@@ -12,7 +12,7 @@ namespace com.bratanix
         private const string MacK = "MAC_K";
         private const string CleanRegS = "CLEANREG";
         private const int PARAM_LENGTH = 50;
-        public ControlMessage(Enums.Protocols protocol = Enums.Protocols.Default) : base(Enums.Directions.EftPos, protocol, true) { }
+        public ControlMessage(Enums.Protocols protocol = Enums.Protocols.Default) : base(Enums.Directions.Ecr, protocol, true) { }
         public ControlMessage(string[] fields, Enums.Protocols protocol = Enums.Protocols.Default, bool nullFirst = false) : base(fields, Enums.Directions.EftPos, protocol, nullFirst) { }
 
         // Props
