@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Runtime.InteropServices;
 
 namespace com.bratanix
@@ -32,7 +33,7 @@ namespace com.bratanix
             if ((rmsg.TransData?.GetAmount(0) ?? 0M) != Message.Amount.Amount ||
                 rmsg.Session.Number != Message.Session.Number ||
                 rmsg.Ecr.Id != Message.Ecr.Id ||
-                rmsg.Receipt != Message.Receipt)
+                !rmsg.Receipt.Array.SequenceEqual(Message.Receipt.Array))
                 /* -1 -> Response different than request */
                 return r;
 
