@@ -77,6 +77,7 @@ namespace Stubs
             var head = "POS" + parts[0].Substring(3, 4);
             var fields = parts.Skip(1).ToArray();
             string Value(char letter) => fields.FirstOrDefault(f => f.Length > 0 && f[0] == letter)?.Substring(1) ?? string.Empty;
+            string session = Value('S'), ecr = Value('R'), amount = Value('F').Split(':')[0], receipt = Value('T');
 
             if (type == 'X')
                 Send(s, $"{head}X/{string.Join("/", fields)}/T{terminalId}:{appVersion}");
@@ -85,20 +86,19 @@ namespace Stubs
             else if (Amounts.IndexOf(type) >= 0)
             {
                 Send(s, head + type + string.Concat(fields.Where(f => f.Length > 1 && f[0] != 'Q').Select(f => "/" + f)));
-                var amount = Value('F').Split(':')[0];
                 var n = Interlocked.Increment(ref stan);
                 var data = string.Join(":", "VISA", (Amounts.IndexOf(type) + 1).ToString("D2"), "************1234",
                     amount, "0", "0", "0", "0", "001", terminalId, "1", n.ToString("D12"), n.ToString("D6"),
                     "A" + n.ToString("D5"), DateTime.Now.ToString("yyyyMMddHHmmss"), "0");
-                var result = $"{head}R/S{Value('S')}/R{Value('R')}/T{Value('T')}/C00/D{data}";
+                var result = $"{head}R/S{session}/R{ecr}/T{receipt}/C00/D{data}";
                 lock (journal)
-                    journal.Add((Value('S'), Value('R'), amount, Value('T'), Value('D'), result));
+                    journal.Add((session, ecr, amount, receipt, Value('D'), result));
                 Deliver(s, result);
             }
             else if (type == 'O')
             {
-                var found = Journal().Where(e => e.Session == Value('S') && e.Amount == Value('F').Split(':')[0] &&
-                    e.Ecr == Value('R') && e.Receipt == Value('T')).Select(e => e.Result).FirstOrDefault();
+                var found = Journal().Where(e => e.Session == session && e.Amount == amount &&
+                    e.Ecr == ecr && e.Receipt == receipt).Select(e => e.Result).FirstOrDefault();
                 if (found == null)
                     Send(s, head + "E/" + Refused);
                 else
@@ -108,7 +108,7 @@ namespace Stubs
             {
                 foreach (var e in Journal().Where(e => string.CompareOrdinal(e.When, Value('D')) >= 0))
                     Deliver(s, e.Result);
-                Deliver(s, $"{head}R/S000000/R{Value('R')}/C00");
+                Deliver(s, $"{head}R/S000000/R{ecr}/C00");
             }
             else
                 Send(s, head + "E/" + Refused);
