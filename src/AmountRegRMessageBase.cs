@@ -97,7 +97,7 @@ namespace com.bratanix
                         Session.Number = int.Parse(field.Subfields[0]);
                         break;
                     case 'F':
-                        Amount.Amount = decimal.Parse(field.Subfields[0]);
+                        Amount.Amount = decimal.Parse(field.Subfields[0], System.Globalization.CultureInfo.InvariantCulture);
                         if (field.Subfields.Length > 1)
                             Amount.Currency = ushort.Parse(field.Subfields[1]);
                         if (field.Subfields.Length > 2)

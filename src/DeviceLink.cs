@@ -246,7 +246,7 @@ namespace com.bratanix
                 buffer = new byte[len];
 
                 int off = 0;
-                while (stream.DataAvailable)
+                while (off < buffer.Length)
                 {
                     int rc = stream.Read(buffer, off, buffer.Length - off);
                     if (rc == 0)

@@ -161,7 +161,7 @@ namespace com.bratanix
                     var s = new StringBuilder()
                         .AppendFormat("{3:X} {0:yyyy-MM-dd HH:mm:ss.fff} {1} {2}{4}",
                                 now, evtTxt, msg, Process.GetCurrentProcess().Id,
-                                retries > 0 ? $" [Retry #{retries+1}]" : string.Empty);
+                                retries > 0 ? $" [Retry #{retries}]" : string.Empty);
 
                     bool hasFilePath = !string.IsNullOrEmpty(filePath);
                     if (hasFilePath)

@@ -78,9 +78,9 @@ namespace com.bratanix
                             // Example: subfields [A, "978", "2"] set Amount from A, Currency to
                             // 978 and DecimalPlaces to 2. With just [A], Currency and
                             // DecimalPlaces keep their earlier values, which start as the ones
-                            // Init passes to Set. decimal.Parse follows the current culture's
-                            // decimal separator.
-                            Amount.Amount = decimal.Parse(field.Subfields[0]);
+                            // Init passes to Set. decimal.Parse reads a dot as the decimal
+                            // separator whatever the current culture.
+                            Amount.Amount = decimal.Parse(field.Subfields[0], System.Globalization.CultureInfo.InvariantCulture);
                             if (field.Subfields.Length > 1)
                                 Amount.Currency = ushort.Parse(field.Subfields[1]);
                             if (field.Subfields.Length > 2)

@@ -173,7 +173,7 @@ namespace com.bratanix
                             // to null.
                             if (hasSub && Amount != null)
                             {
-                                Amount.Amount = decimal.Parse(field[0]);
+                                Amount.Amount = decimal.Parse(field[0], System.Globalization.CultureInfo.InvariantCulture);
                                 Amount.DecimalPlaces = null;
                                 Amount.Currency = null;
                             }

@@ -37,7 +37,10 @@ namespace com.bratanix
             {
                 _hasHandle = _mutex.WaitOne(timeOut < 0 ? -1 : timeOut, false);
                 if (_hasHandle == false)
+                {
+                    _mutex.Close();
                     throw new TimeoutException("Timeout waiting for exclusive access on SingleInstance");
+                }
             }
             catch (AbandonedMutexException)
             {

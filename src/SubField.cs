@@ -14,7 +14,7 @@ namespace com.bratanix
     {
         private string Text { get; }
 
-        public TextSubField(string text, int length) => Text = text.Substring(0, length);
+        public TextSubField(string text, int length) => Text = text.Substring(0, Math.Min(length, text.Length));
 
         public override string ToString() => Text;
     }
@@ -27,7 +27,11 @@ namespace com.bratanix
         /// Const.SWhitespace matches are removed before cutting, so length counts only the
         /// remaining characters.
         /// </summary>
-        public TextWithoutSpacesSubField(string text, int length) => Text = Const.SWhitespace.Replace(text, string.Empty).Substring(0, length);
+        public TextWithoutSpacesSubField(string text, int length)
+        {
+            text = Const.SWhitespace.Replace(text, string.Empty);
+            Text = text.Substring(0, Math.Min(length, text.Length));
+        }
 
         public override string ToString() => Text;
     }

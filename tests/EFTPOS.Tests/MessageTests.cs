@@ -1,4 +1,9 @@
 using System;
+using System.Globalization;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace com.bratanix.Tests
@@ -54,6 +59,51 @@ namespace com.bratanix.Tests
             Assert.Throws<ArgumentException>(() => MessageBase.Parse("POS0110X"));
             Assert.Throws<NotImplementedException>(() => MessageBase.Parse("POS0110Y/HELLO"));
             Assert.Null(MessageBase.Parse("POS0110Y/HELLO", false));
+        }
+
+        [Fact]
+        public void ReadsABodyThatArrivesInPieces()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var link = new DeviceLink("127.0.0.1", (ushort)((IPEndPoint)listener.LocalEndpoint).Port, TerminalFixture.MasterKey, connect: true);
+            using (var peer = listener.AcceptTcpClient())
+            {
+                var frame = new ErrorCodeMessage(5).ToArray();
+                var stream = peer.GetStream();
+                stream.Write(frame, 0, 4);
+                while (link.Client.Available < 4) Thread.Sleep(10);
+                var rest = Task.Run(() => { Thread.Sleep(200); stream.Write(frame, 4, frame.Length - 4); });
+                Assert.Equal(5, Assert.IsType<ErrorCodeMessage>(link.ReadMessage()).ErrorCode);
+                rest.Wait();
+            }
+            link.Disconnect();
+            listener.Stop();
+        }
+
+        [Fact]
+        public void ParsesADotAmountWhateverTheCulture()
+        {
+            var culture = CultureInfo.CurrentCulture;
+            try
+            {
+                CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+                Assert.Equal(19.99M, Assert.IsType<ResultMessage>(MessageBase.Parse("ECR0110R/S000123/RECR1/F19.99/TR1")).Amount.Amount);
+                Assert.Equal(19.99M, Assert.IsType<ResendOneMessage>(MessageBase.Parse("ECR0110O/S000123/RECR1/F19.99/TR1")).Amount.Amount);
+                Assert.Equal(19.99M, Assert.IsType<AmountMessage>(MessageBase.Parse("ECR0110A/S000123/RECR1/F19.99:978:2/TR1")).Amount.Amount);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+        }
+
+        [Fact]
+        public void TextSubFieldsKeepAShorterText()
+        {
+            Assert.Equal("AB", new TextSubField("AB", 5).ToString());
+            Assert.Equal("AB", new TextWithoutSpacesSubField("A B", 5).ToString());
+            Assert.Equal("AB", new TextWithoutSpacesSubField("A BCD", 2).ToString());
         }
     }
 }
