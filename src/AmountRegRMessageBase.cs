@@ -68,7 +68,7 @@ namespace com.bratanix
             Ecr.Set(null);
             SetOperator(null);
             SetReceipt(null);
-            Data.Set("0");
+            Data.Set(CustomDataProperty.MINIMUM_DATA);
             MAC.Mac = null;
         }
         public override int Process()

@@ -19,7 +19,7 @@ namespace com.bratanix
 
             Field d = new Field { Letter = 'D' };
             if (When != null)
-                d.Subfields = new string[] { When.Value.ToString("yyyyMMddHHmmss") };
+                d.Subfields = new string[] { When.Value.ToString(Const.DateTimeFormat) };
 
             Message.ReplaceField(d);
         }

@@ -80,7 +80,7 @@ namespace com.bratanix
         public int Echo(string text, out Dialog dialog)
         {
             log($"Echo()");
-            if (DeviceLink == null) { dialog = null; return -999; }
+            if (DeviceLink == null) { dialog = null; return NullDeviceLink; }
             // Blank or whitespace text is replaced so the terminal always gets a non-empty echo.
             if (string.IsNullOrWhiteSpace(text)) text = @"HELLO";
             var _msg = new EchoMessage(text, Enums.Directions.Ecr);
@@ -94,7 +94,7 @@ namespace com.bratanix
         public int InitEFT(string taxId, out Dialog dialog)
         {
             log($"InitEFT()");
-            if (DeviceLink == null) { dialog = null; return -999; }
+            if (DeviceLink == null) { dialog = null; return NullDeviceLink; }
             // The init request is an echo whose text carries the link's EcrId and, when given, the
             // taxId; for example EcrId "E1" and taxId "123" give "INIT:E1:123".
             var _text = @"INIT:" + DeviceLink.EcrId;
@@ -106,7 +106,7 @@ namespace com.bratanix
         public int SetSessionKey(byte[] newKey, out Dialog dialog)
         {
             log($"SetSessionKey()");
-            if (DeviceLink == null) { dialog = null; return -999; }
+            if (DeviceLink == null) { dialog = null; return NullDeviceLink; }
             // An empty array is rejected with the same ArgumentNullException as null.
             if (newKey == null || newKey.Length.Equals(0)) throw new ArgumentNullException(nameof(newKey));
             var _msg = new ControlMessage();
@@ -118,7 +118,7 @@ namespace com.bratanix
             // The local helper switches to the new key only after the terminal accepts it with 0,
             // so both ends keep using the same key; on any other result the old key stays in
             // force.
-            if (_rslt == 0) { DeviceLink.Helper.SetKey(newKey); log($"New key set"); }
+            if (_rslt == Success) { DeviceLink.Helper.SetKey(newKey); log($"New key set"); }
             return _rslt;
         }
         public int SetSessionKey(byte[] newKey) { return SetSessionKey(newKey, out var _dialog); }
@@ -126,7 +126,7 @@ namespace com.bratanix
         public int UnbindPOS(bool unbind, out Dialog dialog)
         {
             log($"UnbindPOS()");
-            if (DeviceLink == null) { dialog = null; return -999; }
+            if (DeviceLink == null) { dialog = null; return NullDeviceLink; }
             var _msg = new ControlMessage();
             _msg.DevLink = DeviceLink;
             _msg.Ecr.Set(DeviceLink.EcrId);
@@ -140,7 +140,7 @@ namespace com.bratanix
         public int CleanReg(int reg, out Dialog dialog)
         {
             log($"CleanReg()");
-            if (DeviceLink == null) { dialog = null; return -999; }
+            if (DeviceLink == null) { dialog = null; return NullDeviceLink; }
             var _msg = new ControlMessage();
             _msg.DevLink = DeviceLink;
             _msg.Ecr.Set(DeviceLink.EcrId);
@@ -201,7 +201,7 @@ namespace com.bratanix
         public int SendAmountEUR(float amount, out Dialog dialog, string dt, string operator_ = null, string receipt = null, string data = null, int session = -1, Enums.MessageType type = Enums.MessageType.AmountOrConfirmed)
         {
             log($"SendAmountEUR()");
-            if (DeviceLink == null) { dialog = null; return -999; }
+            if (DeviceLink == null) { dialog = null; return NullDeviceLink; }
             var _msg = PrepareAmountEUR(amount, dt, operator_, receipt, data, session, type);
             return SendAmountEUR(_msg, out dialog);
         }
@@ -217,7 +217,7 @@ namespace com.bratanix
         public int SendAmountEUR(AmountRegRMessageBase msg, out Dialog dialog)
         {
             log($"SendAmountEUR()");
-            if (DeviceLink == null) { dialog = null; return -999; }
+            if (DeviceLink == null) { dialog = null; return NullDeviceLink; }
             var _rslt = msg.Process();
             dialog = msg.Flow.Dialogue;
             return _rslt;
@@ -227,7 +227,7 @@ namespace com.bratanix
         public int ResendOne(AmountMessage msg, out Dialog dialog)
         {
             log($"ResendOne()");
-            if (DeviceLink == null) { dialog = null; return -999; }
+            if (DeviceLink == null) { dialog = null; return NullDeviceLink; }
             if (msg == null) throw new ArgumentNullException(nameof(msg));
             // A new message is built from the earlier one's session, amount, Ecr id and receipt,
             // so the original AmountMessage is read but never sent again.
@@ -247,7 +247,7 @@ namespace com.bratanix
         public int ResendAll(string dt, out Dialog dialog)
         {
             log($"ResendAll()");
-            if (DeviceLink == null) { dialog = null; return -999; }
+            if (DeviceLink == null) { dialog = null; return NullDeviceLink; }
             // One request asks for all stored transactions, tagged with the current link's EcrId
             // and the given date-time.
             var _msg = new ResendAllMessage(callInit: true);

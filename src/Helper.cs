@@ -142,7 +142,7 @@ namespace com.bratanix
         {
             if (string.IsNullOrWhiteSpace(s))
                 return null;
-            var r = DateTime.TryParseExact(s.Trim(), "yyyyMMddHHmmss", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AllowInnerWhite, out DateTime dt);
+            var r = DateTime.TryParseExact(s.Trim(), Const.DateTimeFormat, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AllowInnerWhite, out DateTime dt);
             if (r)
                 return dt;
             if (throwOnError)

@@ -9,13 +9,13 @@ namespace com.bratanix
         public ResendAllMessage Message { get; }
         public ResendAllFlow(DeviceLink devLink, ResendAllMessage msg) : base(devLink, msg)
         {
-            SecTimeout = 5;
+            SecTimeout = Const.ResendDefaultTimeout;
             Message = msg;
         }
         protected override int InnerProcess()
         {
             // -1 -> No connection
-            int r = -1;
+            int r = Const.GenericError;
             DevLink.DiscardPendingData();
             if (DevLink.WriteMessage(Message))
             {

@@ -17,7 +17,7 @@ namespace com.bratanix
         protected override int InnerProcess()
         {
             // -1 -> No connection
-            int r = -1;
+            int r = Const.GenericError;
             var msg = SimpleDialogue(0);
             Dialogue.Add(msg);
             if (msg == null || !msg.IsValid())

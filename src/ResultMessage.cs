@@ -90,7 +90,7 @@ namespace com.bratanix
                     TransData.Rrn == null ? string.Empty : TransData.Rrn.ToString(),
                     TransData.Stan.ToString(),
                     TransData.AuthCode,
-                    (TransData.DateTime ?? DateTime.Now).ToString("yyyyMMddHHmmss"),
+                    (TransData.DateTime ?? DateTime.Now).ToString(Const.DateTimeFormat),
                     TransData.Status.ToString() });
                 field.Subfields = transDataList.ToArray();
             }
