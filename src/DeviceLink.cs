@@ -207,8 +207,7 @@ namespace com.bratanix
                 return null;
 
             string resp = Helper.GetGreekString(buf);
-            MessageBase msg = MessageBase.Parse(resp, true);
-            return msg;
+            return MessageBase.Parse(resp, true);
         }
 
         public void DiscardPendingData()

@@ -61,8 +61,8 @@ namespace com.bratanix
                     Text = field.Subfields.Length > 0 ? field.Subfields[0] : string.Empty;
                 else if (field.Letter == 'T')
                 {
-                    TerminalId = field.Subfields.Length > 0 ? field.Subfields[0] : Direction == Enums.Directions.EftPos ? null : string.Empty; ;
-                    AppVersion = field.Subfields.Length > 1 ? field.Subfields[1] : Direction == Enums.Directions.EftPos ? null : string.Empty; ;
+                    TerminalId = field.Subfields.Length > 0 ? field.Subfields[0] : Direction == Enums.Directions.EftPos ? null : string.Empty;
+                    AppVersion = field.Subfields.Length > 1 ? field.Subfields[1] : Direction == Enums.Directions.EftPos ? null : string.Empty;
                 }
         }
     }

@@ -134,8 +134,7 @@ namespace com.bratanix
                 cs.Write(data, 0, data.Length);
                 if (!cs.HasFlushedFinalBlock)
                     cs.FlushFinalBlock();
-                var bytes = ms.ToArray();
-                return bytes;
+                return ms.ToArray();
             }
         }
         public static DateTime? GetDateTime(string s, bool throwOnError = true)

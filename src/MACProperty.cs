@@ -41,7 +41,7 @@ namespace com.bratanix
                 return;
 
             var lst = new System.Collections.Generic.List<string>();
-            lst.Add(((char)(byte)Message.MsgType).ToString());
+            lst.Add(((char)Message.MsgType).ToString());
 
             fields = fields.Skip(1).ToArray();
             fields = fields.Where(s => !s.StartsWith("Q")).ToArray();

@@ -130,7 +130,7 @@ namespace com.bratanix
                 // example, an ECR message with protocol value 1 starts with ECR0110, followed by
                 // the type character.
                 StringBuilder sb = new StringBuilder
-                    (string.Format($"{(Direction == Enums.Directions.Ecr ? "ECR" : "POS")}{(byte)Protocol:D2}{Version,2}{(char)MsgType}"));
+                    ($"{(Direction == Enums.Directions.Ecr ? "ECR" : "POS")}{(byte)Protocol:D2}{Version,2}{(char)MsgType}");
                 foreach (Field field in Fields)
                 {
                     // Each field starts with '/' and its letter if it has one; a field without
@@ -297,7 +297,7 @@ namespace com.bratanix
         public virtual int Process()
         {
             // Throws until DevLink has been set; after that, the flow's own result is returned.
-            return Flow == null ? throw new InvalidOperationException("Flow is null") : Flow?.Process() ?? -1;
+            return Flow == null ? throw new InvalidOperationException("Flow is null") : Flow.Process();
         }
 
         /// <summary>
@@ -367,7 +367,7 @@ namespace com.bratanix
             }
             // A header shorter than eight characters, or non-digits at indexes 3 and 4, throws
             // whatever throwOnError says. The version digits are not read.
-            var mType = (Enums.MessageType) ((int)arr[0][7]);
+            var mType = (Enums.MessageType)arr[0][7];
             // Any prefix other than ECR is taken as the terminal side.
             var dir = arr[0].StartsWith("ECR") ? Enums.Directions.Ecr : Enums.Directions.EftPos;
 

@@ -42,7 +42,7 @@ namespace com.bratanix
             get => _rspCode;
             // Non-null values pass through Field.LastDigits with RSP_LENGTH before they are
             // stored; null clears the code.
-            private set => _rspCode = (byte?) (value != null ? (byte?)Field.LastDigits(value.Value, RSP_LENGTH) : null);
+            private set => _rspCode = value != null ? (byte?)Field.LastDigits(value.Value, RSP_LENGTH) : null;
         }
         /// <summary>
         /// Sets RspCode and then replaces field C. A non-null code is written with format D2, so 5

@@ -20,12 +20,11 @@ namespace com.bratanix
             MessageBase msg = SimpleDialogue(0);
             // Added before the checks below, so invalid replies are still logged.
             Dialogue.Add(msg);
-            int ResponseCode = -1;
-            if (msg == null) return ResponseCode;
-            if (!msg.IsValid()) return ResponseCode;
+            if (msg == null) return Const.GenericError;
+            if (!msg.IsValid()) return Const.GenericError;
             ErrorCodeMessage errorCodeMessage = msg as ErrorCodeMessage;
             // A valid reply of another message type also yields -1.
-            if (errorCodeMessage == null) return ResponseCode;
+            if (errorCodeMessage == null) return Const.GenericError;
             return errorCodeMessage.ErrorCode;
         }
     }
