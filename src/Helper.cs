@@ -72,15 +72,15 @@ namespace com.bratanix
         }
         public (byte[] enc, byte[] mac) MasterEncrypt(byte[] data, int blocksize = 0)
         {
-            bool tmp = !Alg.Key.SequenceEqual(MasterKey);
+            bool swapKey = !Alg.Key.SequenceEqual(MasterKey);
             byte[] key = null;
-            if (tmp)
+            if (swapKey)
             {
                 key = Alg.Key;
                 Alg.Key = MasterKey;
             }
             var result = Encrypt(data, blocksize);
-            if (tmp)
+            if (swapKey)
                 Alg.Key = key;
             return result;
         }
